@@ -472,7 +472,8 @@ namespace SaveLink
             // This assignment is process-wide and applies to every later connection made through
             // ServicePointManager.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            var wr = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(Origin + scope);
+            var wr = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(
+                (Environment.GetEnvironmentVariable("SAVELINK_ORIGIN") ?? Origin) + scope);
             wr.Method = verb;
             wr.UserAgent = "SaveLink/1.0 (Windows)";
             wr.AllowAutoRedirect = false; // Never resend the bearer token to another host.

@@ -169,7 +169,7 @@ namespace SaveLink
             Show("Pair", false); Show("Refresh", false); Show("Backups", false);
             T("PairTitle").Text = joining ? "חיבור המחשב לשמירות שלך" : "חיבור מחשב נוסף";
             T("PairInfo").Text = joining
-                ? "במחשב הראשון, פתח את SaveLink ולחץ על ״חיבור מחשב״. העתק את הקוד והדבק אותו כאן. הקבצים יישארו במקומם עד שתבחר לסנכרן."
+                ? "במחשב הראשון, פתח את SaveLink ולחץ על ״חיבור מחשב״. העתק את הקוד והדבק אותו כאן. הקבצים יישארו במקומם עד שתבחר לסנכרן. אם זה המחשב הראשון שאתה מחבר, השאר את השדה ריק ולחץ על ״חבר ובדוק שמירות״."
                 : "במחשב הנוסף, הורד את התוכנה מהכתובת הבאה והזן בה את הקוד הפרטי.\n\u200Ehttps://saves.example/\u200E";
             var box = Find<TextBox>("Code"); box.IsReadOnly = !joining; box.Text = joining ? "" : vault.Code;
             B("Join").Content = joining ? "חבר ובדוק שמירות" : "העתק קוד";
@@ -187,10 +187,11 @@ namespace SaveLink
             }
             Busy(true); T("PairStatus").Text = "בודק את הקוד…";
             try {
-                var key = Vault.Parse(Find<TextBox>("Code").Text);
+                string code = Find<TextBox>("Code").Text;
+                var key = code.Length == 0 ? Vault.Create() : Vault.Parse(code);
                 // Validation runs on a worker thread. If the window was closed meanwhile
                 // (allowExit), the key is neither saved nor used.
-                await Task.Run(() => key.IsCurrent());
+                await Task.Run(() => key.IsCurrent(null));
                 if (allowExit) return;
                 key.Save(); vault = key; LeavePair();
             } catch (Exception e) { T("PairStatus").Text = Friendly(e); return; }
@@ -218,10 +219,10 @@ namespace SaveLink
             preview = c; var plan = c.Plan;
             Card("Local", c.Local, Environment.MachineName, plan == ActionKind.Upload);
             Card("Cloud", c.Cloud, c.Machine, plan == ActionKind.Download);
-            T("Direction").Text = plan == ActionKind.None ? "\uE73E" : "\uE895";
-            // Buttons for choosing a direction appear only when there is something to choose. None
+            T("Direction").Text = plan == ActionKind.Match ? "\uE73E" : "\uE895";
+            // Buttons for choosing a direction appear only when there is something to choose. Match
             // means the copies match, and Empty means neither side has a save.
-            bool choice = plan != ActionKind.None && plan != ActionKind.Empty;
+            bool choice = plan != ActionKind.Match && plan != ActionKind.Empty;
             DirectionButtons(choice);
             B("Go").Content = "פתח עם סנכרון";
             B("Push").IsEnabled = c.Local != null; B("Pull").IsEnabled = c.Cloud != null;
@@ -368,7 +369,7 @@ namespace SaveLink
                 // Confirmation is asked only when both copies exist and something would be
                 // replaced. The prefix notes a tie, or that the user chose the direction other
                 // than the recommended plan, for example Upload when the plan was Download.
-                if (preview.Local != null && preview.Cloud != null && plan != ActionKind.None) {
+                if (preview.Local != null && preview.Cloud != null && plan != ActionKind.Match) {
                     bool down = plan == ActionKind.Download;
                     string machine = "\u200E" + preview.Machine + "\u200E";
                     string prefix = preview.Plan == ActionKind.Tie ? "שני העותקים שונים למרות שעת השמירה הזהה.\n" :
