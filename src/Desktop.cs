@@ -118,7 +118,7 @@ namespace SaveLink
             using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Window.xaml"))
                 win = (Window)XamlReader.Load(s);
             // The window is capped at 724×610 but kept 8 pixels inside the work area. On a
-            // 1366×728 work area, for example, the height becomes 720 and the width stays 724.
+            // 1366×600 work area, for example, the height becomes 592 and the width stays 724.
             var work = SystemParameters.WorkArea;
             win.Height = Math.Min(610, work.Height - 8);
             win.Width = Math.Min(724, work.Width - 8);
