@@ -12,14 +12,8 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
-using System.Web.Script.Serialization;
-using System.Windows;
 
 namespace SaveLink
 {
@@ -266,7 +260,7 @@ namespace SaveLink
             // A unique temporary name beside the target; CreateNew refuses to open a file that
             // already exists.
             string tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            bool published = false;
+            bool pending = false;
             try
             {
                 // The location check runs after the folder is created, so the folder itself is
@@ -278,17 +272,17 @@ namespace SaveLink
                     // The flag is set as soon as the temporary file exists, so the finally block
                     // deletes it if writing, flushing or renaming fails; Flush(true) pushes the
                     // bytes to disk before the swap.
-                    published = true; file.Write(bytes, 0, bytes.Length); file.Flush(true);
+                    pending = true; file.Write(bytes, 0, bytes.Length); file.Flush(true);
                 }
                 // Replace swaps an existing pair file in one step; Move is used when none exists
                 // yet.
                 if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
                 // Cleared after the rename, so the finally block does not delete the published
                 // file.
-                published = false;
+                pending = false;
             }
             catch (Exception) { throw new IOException("לא ניתן לשמור את קוד החיבור במחשב הזה. יש לבדוק הרשאות כתיבה."); }
-            finally { if (published) { try { File.Delete(tmp); } catch (IOException) { } catch (UnauthorizedAccessException) { } } }
+            finally { if (pending) { try { File.Delete(tmp); } catch (IOException) { } catch (UnauthorizedAccessException) { } } }
         }
 
         // Layout: ASCII "SLK1" type | 16 random IV | AES-256-CBC over one byte machine-name length,
@@ -529,7 +523,7 @@ namespace SaveLink
                 try { throw StatusError(r == null ? 0 : (int)r.StatusCode); }
                 finally { if (r != null) r.Dispose(); }
             }
-            catch (System.IO.IOException) { throw new IOException(NetworkError); }
+            catch (IOException) { throw new IOException(NetworkError); }
         }
         Remote Get(string scope)
         {
