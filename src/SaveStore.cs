@@ -287,10 +287,10 @@ namespace SaveLink
                     // entries, and each length is checked against the bytes left before it is
                     // read.
                     Require(memory.Length - memory.Position >= 4
-                        && keys.Count < 2050, Invalid);
-                    int count = reader.ReadInt32();
-                    Require(count >= 0 && count <= memory.Length - memory.Position, Invalid);
-                    keys.Add(Utf8.GetString(reader.ReadBytes(count)));
+                        && keys.Count < MaxFiles + 2, Invalid);
+                    int length = reader.ReadInt32();
+                    Require(length >= 0 && length <= memory.Length - memory.Position, Invalid);
+                    keys.Add(Utf8.GetString(reader.ReadBytes(length)));
                 }
             Require(keys.Count >= 2 && String.Equals(container,
                 ContainerName(keys[0]), StringComparison.OrdinalIgnoreCase), Invalid);
@@ -334,15 +334,15 @@ namespace SaveLink
                 Require(ulong.TryParse(parts[3].Substring(1), NumberStyles.None,
                     CultureInfo.InvariantCulture, out version), Invalid);
                 string savePath = String.Join("/", parts, 0, 3);
-                string destination = savePath + "/" + parts[3];
+                string versionPath = savePath + "/" + parts[3];
                 ulong previous;
                 // Tracks the highest version per save folder, so only the latest version folder of
                 // each save can become a slot below.
                 if (!versions.TryGetValue(savePath, out previous) || version > previous)
                     versions[savePath] = version;
                 Dictionary<string, Record> members;
-                if (!containers.TryGetValue(destination, out members))
-                    containers.Add(destination, members = new Dictionary<string, Record>());
+                if (!containers.TryGetValue(versionPath, out members))
+                    containers.Add(versionPath, members = new Dictionary<string, Record>());
                 // Version folders whose paths differ only in letter case fall into one group, so a
                 // file name repeated across them is rejected too.
                 Require(!members.ContainsKey(parts[4]), Invalid);
@@ -351,13 +351,13 @@ namespace SaveLink
             }
             foreach (var pair in containers)
             {
-                string[] remote = pair.Key.Split('/');
+                string[] parts = pair.Key.Split('/');
                 // Every version folder is validated, but only one that is the latest version of
                 // its save and returns a SARC name counts toward Slots.
-                string container = ValidateVersion(remote[2], pair.Value);
-                string expected = "v" + versions[String.Join("/", remote, 0, 3)]
+                string name = ValidateVersion(parts[2], pair.Value);
+                string expected = "v" + versions[String.Join("/", parts, 0, 3)]
                     .ToString(CultureInfo.InvariantCulture);
-                if (container == null || remote[3] != expected) continue;
+                if (name == null || parts[3] != expected) continue;
                 output.Slots++;
                 // The slot time is the manifest's write time. The newest wins, and an exact tie
                 // goes to the ordinally larger save name, so the choice does not depend on
@@ -365,9 +365,9 @@ namespace SaveLink
                 DateTime time = pair.Value["manifest"].Time;
                 if (output.Slots == 1 || time > output.TimeUtc
                     || (time == output.TimeUtc
-                        && String.CompareOrdinal(container, output.Slot) > 0))
+                        && String.CompareOrdinal(name, output.Slot) > 0))
                 {
-                    output.Slot = container;
+                    output.Slot = name;
                     output.TimeUtc = time;
                 }
             }
@@ -458,7 +458,7 @@ namespace SaveLink
             using (var memory = new MemoryStream(data, 0, payload, false))
             using (var reader = new BinaryReader(memory))
             {
-                Require(reader.ReadBytes(8).SequenceEqual(Magic), Invalid);
+                Require(reader.ReadBytes(Magic.Length).SequenceEqual(Magic), Invalid);
                 int count = reader.ReadInt32();
                 Require(count > 0 && count <= MaxFiles, Invalid);
                 for (int index = 0; index < count; index++)
