@@ -95,11 +95,10 @@ namespace SaveLink
                 Cloud = remote == null ? null : SaveStore.Decode(remote.Bytes),
                 Machine = remote == null ? null : remote.Machine,
                 Revision = remote == null ? null : remote.Revision };
-            string last;
             if (local != null && output.Cloud != null && local.Id != output.Cloud.Id
                 && File.Exists(state))
             {
-                last = File.ReadAllText(state);
+                string last = File.ReadAllText(state);
                 // Diverged is set when the last synced Id matches neither side, meaning both
                 // changed since. Example: last A, local B, cloud C.
                 output.Diverged = last != local.Id && last != output.Cloud.Id;
