@@ -170,7 +170,7 @@ namespace SaveLink
             T("PairTitle").Text = joining ? "חיבור המחשב לשמירות שלך" : "חיבור מחשב נוסף";
             T("PairInfo").Text = joining
                 ? "במחשב הראשון, פתח את SaveLink ולחץ על ״חיבור מחשב״. העתק את הקוד והדבק אותו כאן. הקבצים יישארו במקומם עד שתבחר לסנכרן. אם זה המחשב הראשון שאתה מחבר, השאר את השדה ריק ולחץ על ״חבר ובדוק שמירות״."
-                : "במחשב הנוסף, הורד את התוכנה מהכתובת הבאה והזן בה את הקוד הפרטי.\n\u200Ehttps://saves.example/\u200E";
+                : "במחשב הנוסף, הורד את התוכנה מהכתובת הבאה והזן בה את הקוד הפרטי.\n\u200Ehttps://" + Host + "/\u200E";
             var box = Find<TextBox>("Code"); box.IsReadOnly = !joining; box.Text = joining ? "" : vault.Code;
             B("Join").Content = joining ? "חבר ובדוק שמירות" : "העתק קוד";
             B("Return").Content = joining ? "פתח את VODKA בלי סנכרון" : "חזרה";
@@ -315,7 +315,7 @@ namespace SaveLink
                 if (File.Exists(launcher) && string.Equals(Path.GetFileName(launcher), LauncherFile, StringComparison.OrdinalIgnoreCase))
                     return;
             }
-            var dialog = new OpenFileDialog { Title = "בחר את קובץ ההפעלה של VODKA", Filter = "VODKA|vodka-launcher.exe", CheckFileExists = true };
+            var dialog = new OpenFileDialog { Title = "בחר את קובץ ההפעלה של VODKA", Filter = "VODKA|" + LauncherFile, CheckFileExists = true };
             if (dialog.ShowDialog(win) != true) throw new OperationCanceledException();
             launcher = dialog.FileName;
             if (!string.Equals(Path.GetFileName(launcher), LauncherFile, StringComparison.OrdinalIgnoreCase))
